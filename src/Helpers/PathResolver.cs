@@ -29,6 +29,8 @@ internal static class PathResolver
 
     public static string LogFilePath => Path.Combine(InstallRoot, Constants.LogFileName);
 
+    public static string RegistryUninstallSubKey => Constants.UninstallRegistryKey;
+
     /// <summary>
     /// Same "app-" naming that Validate uses for versionDirectory; the two must stay in step.
     /// </summary>

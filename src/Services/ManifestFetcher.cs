@@ -17,7 +17,7 @@ internal static class ManifestFetcher
     {
         using var http = ConnectivityChecker.CreateHttpClient();
 
-        const string gameDataUrl = "https://cdn.launcher-host.example/gameData.json";
+        var gameDataUrl = ConnectivityChecker.GameDataUrl;
         InstallerLogger.Info("Fetching gameData: " + gameDataUrl);
 
         var gameData = await GetJsonAsync<CdnGameData>(http, gameDataUrl, ct);

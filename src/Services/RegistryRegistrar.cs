@@ -1,5 +1,6 @@
 using System.IO;
 using Microsoft.Win32;
+using TalleLia.Config;
 using TalleLia.Helpers;
 
 namespace TalleLia.Services;
@@ -10,8 +11,6 @@ namespace TalleLia.Services;
 /// </summary>
 internal static class RegistryRegistrar
 {
-    private const string DisplayName = "Skyrim RP Launcher";
-
     public static void Register(string version, long installSizeBytes)
     {
         try
@@ -20,9 +19,9 @@ internal static class RegistryRegistrar
             if (key == null)
                 throw new InvalidOperationException("CreateSubKey returned null");
 
-            key.SetValue("DisplayName", DisplayName, RegistryValueKind.String);
+            key.SetValue("DisplayName", Constants.AppDisplayName, RegistryValueKind.String);
             key.SetValue("DisplayVersion", version, RegistryValueKind.String);
-            key.SetValue("Publisher", "Launcher Team", RegistryValueKind.String);
+            key.SetValue("Publisher", Constants.Publisher, RegistryValueKind.String);
             key.SetValue("InstallLocation", PathResolver.InstallRoot, RegistryValueKind.String);
 
             var iconPath = File.Exists(PathResolver.InstalledIconPath)
@@ -40,8 +39,8 @@ internal static class RegistryRegistrar
             if (installSizeBytes > 0)
                 key.SetValue("EstimatedSize", (int)(installSizeBytes / 1024), RegistryValueKind.DWord);
 
-            key.SetValue("URLInfoAbout", "https://launcher-host.example/", RegistryValueKind.String);
-            key.SetValue("HelpLink", "https://launcher-host.example/", RegistryValueKind.String);
+            key.SetValue("URLInfoAbout", Constants.SupportUrl, RegistryValueKind.String);
+            key.SetValue("HelpLink", Constants.HelpUrl, RegistryValueKind.String);
             // NoModify and NoRepair are set so that only Uninstall is offered for this entry.
             key.SetValue("NoModify", 1, RegistryValueKind.DWord);
             key.SetValue("NoRepair", 1, RegistryValueKind.DWord);
