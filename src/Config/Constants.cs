@@ -40,9 +40,6 @@ internal static class Constants
     /// </summary>
     public const string LegacyElectronDirName = "electron";
 
-    /// <summary>
-    /// Also hard-coded as "app-" in ManifestInstallPaths.Validate; change both together.
-    /// </summary>
     public const string AppDirPrefix = "app-";
     public const string UpdateExeName = "Update.exe";
     public const string LauncherExeName = "Launcher.exe";

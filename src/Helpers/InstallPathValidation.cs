@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
+using TalleLia.Config;
 using TalleLia.Models;
 
 namespace TalleLia.Helpers;
@@ -35,7 +36,7 @@ internal sealed record ManifestInstallPaths(
 
         // The version itself goes through the segment checks, so a version such as "1.0.0.." would
         // still be refused here.
-        string versionDirectory = ResolveChildPath(installRoot, "app-" + manifest.Version);
+        string versionDirectory = ResolveChildPath(installRoot, Constants.AppDirPrefix + manifest.Version);
         // Checked before any file path so a linked version folder fails the whole manifest.
         AssertNoReparsePoints(versionDirectory);
 

@@ -31,9 +31,6 @@ internal static class PathResolver
 
     public static string RegistryUninstallSubKey => Constants.UninstallRegistryKey;
 
-    /// <summary>
-    /// Same "app-" naming that Validate uses for versionDirectory; the two must stay in step.
-    /// </summary>
     public static string AppVersionDir(string version) =>
         Path.Combine(InstallRoot, Constants.AppDirPrefix + version);
 

@@ -1,4 +1,5 @@
 using System.IO;
+using TalleLia.Config;
 using TalleLia.Helpers;
 using TalleLia.Models;
 using TalleLia.ViewModels;
@@ -240,10 +241,9 @@ internal sealed class InstallerService
         }
     }
 
-    private const string LauncherExeName = "Launcher.exe";
     private static void KillRunningLauncher()
     {
-        var procName = Path.GetFileNameWithoutExtension("Launcher.exe");
+        var procName = Path.GetFileNameWithoutExtension(Constants.LauncherExeName);
         System.Diagnostics.Process[] procs;
         try { procs = System.Diagnostics.Process.GetProcessesByName(procName); }
         catch { return; }
@@ -297,7 +297,7 @@ internal sealed class InstallerService
             if (string.IsNullOrEmpty(path)) return false;
             if (Path.GetFullPath(path).StartsWith(installRootPrefix, StringComparison.OrdinalIgnoreCase))
                 return true;
-            InstallerLogger.Info($"Skipping foreign {LauncherExeName} PID {p.Id}: {path}");
+            InstallerLogger.Info($"Skipping foreign {Constants.LauncherExeName} PID {p.Id}: {path}");
             return false;
         }
         catch (Exception e)
@@ -311,7 +311,7 @@ internal sealed class InstallerService
     {
         if (!Directory.Exists(PathResolver.InstallRoot)) return;
 
-        foreach (var d in Directory.EnumerateDirectories(PathResolver.InstallRoot, "app-*"))
+        foreach (var d in Directory.EnumerateDirectories(PathResolver.InstallRoot, Constants.AppDirPrefix + "*"))
         {
             try
             {
