@@ -67,7 +67,7 @@ internal static class ManifestFetcher
         // JsonContext.
         var typeInfo = JsonContext.Default.GetTypeInfo(typeof(T))
             ?? throw new InvalidOperationException("Type " + typeof(T).Name + " not registered in JsonContext");
-        var result = (T?)System.Text.Json.JsonSerializer.Deserialize(raw, typeInfo);
+        var result = (T?)JsonSerializer.Deserialize(raw, typeInfo);
         return result ?? throw new InvalidDataException($"Deserializing {typeof(T).Name} from {url} returned null");
     }
 

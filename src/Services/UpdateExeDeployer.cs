@@ -1,8 +1,6 @@
 using System;
 using System.IO;
-using System.Text.Json;
 using TalleLia.Helpers;
-using TalleLia.Models;
 
 namespace TalleLia.Services
 {
@@ -50,9 +48,8 @@ namespace TalleLia.Services
         /// </summary>
         private static void WriteWpfResource(string relativePath, string targetPath)
         {
-            Uri uri = new Uri("pack://application:,,,/" + relativePath, UriKind.Absolute);
-            System.Windows.Resources.StreamResourceInfo? info =
-                System.Windows.Application.GetResourceStream(uri);
+            var info = System.Windows.Application.GetResourceStream(
+                new Uri("pack://application:,,,/" + relativePath, UriKind.Absolute));
 
             // A missing icon is not fatal: it logs a warning and returns without writing a file.
             if (info is null)
